@@ -1,0 +1,609 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+    class ObnozoGIFFile : IDisposable
+    {
+         private bool Animated;
+        private IntPtr f;
+        private unsafe sbyte* g_Comment;
+        private bool WritingFile;
+        public string errormsg;
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern unsafe void* malloc(uint size);
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern unsafe void free(void* memblock);
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern unsafe void* memset(void* dest, int c, uint count);
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern unsafe void* memcpy(void* dest, void* src, uint count);
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int putc(int c, IntPtr stream);
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int fclose(IntPtr stream);
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern unsafe uint fwrite(void* buffer, uint size, uint count, IntPtr stream);
+
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern unsafe uint strlen(sbyte* str);
+
+
+    public class ScreenDescriptor
+    {
+        public ushort ScreenWidth;			// These only apply to the initial GIF file.
+														// They define the logical screen that the individual images use.
+        public ushort ScreenHeight;
+        public byte PackedFields;
+        public byte Background;
+        public byte PixelAspectRatio;
+
+        public ScreenDescriptor()
+        {
+		ScreenWidth = ((ushort)(0));
+		ScreenHeight = ((ushort)(0));
+		PackedFields = ((byte)(0));
+		Background = ((byte)(0));
+		PixelAspectRatio = ((byte)(0));
+        }
+
+        public int GetBitsPerPixel()
+        {
+            // The low 3 bits store bits-per-pixel minus one, so a value of 7 means 8 bpp and a
+            // 256-entry table.
+            int bpp = ((int)PackedFields & 7);
+            bpp += ((int)(1));
+            return ((int)(bpp));
+        }
+
+        public bool HasColorTable()
+        {
+            return (((uint)PackedFields & 128) != ((uint)0));
+        }
+
+        public void SetBitsPerPixel(int bpp)
+        {
+            bpp -= ((int)(1));
+            // For example, bpp 8 stores 7 in bits 0-2 and ORs 7<<4 = 0x70 into bits 4-6.
+            PackedFields &= ((byte)(248));
+            PackedFields |= ((byte)(bpp));
+            bpp <<= 4;
+            PackedFields |= ((byte)(bpp));
+        }
+    };
+
+    public class ImageDescriptor
+    {
+        public ushort xPos;
+        public ushort yPos;
+        public ushort Width;
+        public ushort Height;
+        public byte PackedFields;
+
+        public ImageDescriptor()
+        {
+		xPos = ((ushort)(0));
+		yPos = ((ushort)(0));
+		Width = ((ushort)(0));
+		Height = ((ushort)(0));
+		PackedFields = ((byte)(0));
+        }
+
+        public bool Interlaced()
+        {
+            // Bit 6 (0x40) is the interlace flag, and bit 7 (0x80) marks a local color table.
+            return (((uint)PackedFields & 64) != ((uint)0));
+        }
+
+        public void Interlaced(bool SetInterlaced)
+        {
+            if (SetInterlaced)
+            {
+                PackedFields |= ((byte)(64));
+            }
+            else
+            {
+                PackedFields &= unchecked((byte)(~64));
+            }
+        }
+
+        public void LocalColorTable(bool SetHasLCT)
+        {
+            if (SetHasLCT)
+            {
+                PackedFields |= ((byte)(128));
+            }
+            else
+            {
+                PackedFields &= unchecked((byte)(~128));
+            }
+        }
+
+        public bool LocalColorTable()
+        {
+            return (((uint)PackedFields & 128) != ((uint)0));
+        }
+
+    }
+
+    public class GraphicControlExtension
+    {
+        public byte BlockSize;
+        public byte PackedFields;
+        public ushort Delay;
+        public byte Transparent;
+
+        public GraphicControlExtension()
+        {
+		// The graphic control block's data is always 4 bytes: packed fields, a 2-byte delay and
+		// the transparent index.
+		BlockSize = ((byte)(4));
+		PackedFields = ((byte)(0));
+		Delay = ((ushort)(0));
+		Transparent = ((byte)(0));
+        }
+
+        public int GetDisposalMethod()
+        {
+            // The disposal method sits in bits 2-4 of the packed byte, so values range from 0 to
+            // 7.
+            int r = (ushort)(((uint)PackedFields & 28) >> 2);
+            return ((int)((r)));
+        }
+
+        public bool HasTransparency()
+        {
+            return ((PackedFields & 1) != 0);
+        }
+
+        public void SetDisposalMethod(int method)
+        {
+            PackedFields &= unchecked((byte)(~28));
+            // Only the low 3 bits of method are kept, so a larger value cannot spill into the
+            // neighbouring flags.
+            PackedFields |= ((byte)((((uint)(method & 7)) << 2)));
+        }
+
+        public void SetTransparency(bool HasTransparency)
+        {
+            if (HasTransparency)
+                PackedFields |= ((byte)(1));
+            else
+                PackedFields &= unchecked((byte)(~1));
+        }
+    };
+
+    public class LZWCompressionTable : IDisposable
+    {
+        private unsafe short* indices;
+        private int ClearCode;
+        private int EOICode;
+        private short size;
+
+        private void Clear()
+        {
+            unsafe
+            {
+                // Filling every byte with 0xFF makes each short slot read as -1, which is the
+                // "empty" marker that IsItemInTable tests for.
+                memset(indices, (int)(-1), ((uint)1048576 * sizeof(short)));
+            }
+
+            size = ((short)(0));
+        }
+
+        int Hash(int PrefixIndex, byte K)
+        {
+            // The prefix takes the low 12 bits and K the bits above it, so a prefix up to 4095
+            // with a byte K gives at most 255<<12 | 4095 = 1048575. Every such pair lands in its
+            // own slot of the 1048576-entry table.
+            int hash = ((int)K) << 12;
+            hash |= PrefixIndex;
+
+            // For prefixes within 12 bits this modulo never changes the value. It only keeps a
+            // larger prefix inside the table.
+            hash %= 1048576;
+
+            return ((int)(hash));
+        }
+
+        public unsafe LZWCompressionTable(int BitsPerPixel)
+        {
+            indices = (short*)malloc((uint)(1048576 * sizeof(short)));
+
+            Init(BitsPerPixel);
+        }
+
+        public void Init(int BitsPerPixel)
+        {
+            Clear();
+
+            // For example, with BitsPerPixel 8 there are 256 root codes, ClearCode is 256, EOICode
+            // is 257 and the first new code is 258.
+            int InitPixel = 1 << BitsPerPixel;
+            ClearCode = ((int)(1) << BitsPerPixel);
+            EOICode = ((int)(ClearCode) + 1);
+
+            size = ((short)(0));
+
+            // Add in the default colors indices
+            for (int i = 0; i < InitPixel; ++i)
+                Add(4095, (byte)(i));
+
+            // This skips past ClearCode and EOICode, so the next Add hands out the first free code
+            // after them.
+            size = ((short)(InitPixel + 2));
+        }
+
+        public unsafe bool IsItemInTable(int PrefixIndex, byte K, int* OutIndex)
+        {
+            // Prefix 4095 means "no prefix yet", so a single pixel value is its own code.
+            if (PrefixIndex == ((int)(4095)))
+            {
+                *OutIndex = ((int)(K));
+                return true;
+            }
+            int hash = Hash(PrefixIndex, K);
+
+            if (indices[hash] != ((short)(-1)))
+            {
+                *OutIndex = ((int)indices[hash]);
+                return true;
+            }
+
+            return false;
+        }
+
+        public unsafe int Add(int PrefixIndex, byte K)
+        {
+            int CurIndex = Hash(PrefixIndex, K);
+            indices[CurIndex] = ((short)(size));
+            size = ((short)(((int)size) + 1));
+
+            // This returns the count after the insert, which is one more than the code just
+            // stored.
+            return ((int)(((int)size)));
+        }
+
+        private unsafe void FreeIndices()
+        {
+            free(indices);
+
+            size = ((short)(0));
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        {
+            if (b)
+            {
+                this.FreeIndices();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    };
+
+    public class Image
+    {
+        public int Width2, Height2;
+        public unsafe byte* bits;
+        public unsafe uint* palette;
+        public ushort xPos, yPos;
+        public GraphicControlExtension GCE;
+        public unsafe sbyte* Comment;
+
+        public unsafe Image()
+        {
+    	    Width2 = 0;
+    	    Height2 = 0;
+    	    bits = null;
+    	    xPos = 0;
+    	    yPos = 0;
+    	    GCE = null;
+    	    Comment = null;
+        }
+    };
+
+    public class TableItem
+    {
+        public unsafe sbyte* Data;
+	    public int Length;
+
+        public unsafe TableItem()
+        {
+    	    Data = null;
+    	    Length = 0;
+        }
+    };
+
+    public readonly List<Image> Images = new List<Image>();
+
+     public AICB AddImage = null;
+     public ProgressCallback ProgressUpdate = null;
+
+    public unsafe delegate void AICB([In] int w, [In] int h, [In] byte* bits, [In] int* palette, [In] ushort xPos, [In] ushort yPos, [In, Out ] sbyte* Comment);
+    public delegate void ProgressCallback(int NumImgsLoaded);
+
+     private unsafe void DeInterlace([In, Out] byte* imgbits, [In] int w, [In] int h)
+    {
+        int i;
+
+        // We need a memory copy of the image because otherwise the copy to 
+        // the deinterlaced position will overwrite different parts of the
+        // same image on destination bytes...
+        byte * img = ((byte*)malloc((uint)(w * h)));
+
+        if (img == null) return;
+
+        // Zeroing means any display row that no stored row maps to stays at index 0 and never
+        // holds leftover heap data.
+        memset(img, 0, ((uint)w * (uint)h));
+        // These are the last stored-row indices of each pass. For h=16, rows 0-1 come from pass 1
+        // (display rows 0 and 8). Up to idx2nd=3 is pass 2 (4 and 12), up to idx3rd=7 is pass 3
+        // (2, 6, 10, 14), and rows 8-15 go to 1, 3, ..., 15.
+        int Width32s = (h - 1) / 8;
+
+        int idx2nd = Width32s + (h + 3) / 8;
+        int idx3rd = idx2nd + (h + 1) / 4;
+
+        for (i = 0; i < h; ++i)
+        {
+            int dest;
+            if (((int)i) <= ((int)(Width32s)))
+            {
+                dest = ((int)(((int)i) * 8));
+            }
+            else
+            {
+                if (((int)i) <= ((int)(idx2nd)))
+                {
+                    dest = ((int)(((((int)i) - (Width32s)) - 1) * 8)) + 4;
+                }
+                else
+                {
+                    if (((int)i) <= ((int)(idx3rd)))
+                    {
+                        dest = ((int)(((((int)i) - (idx2nd)) - 1) * 4)) + 2;
+                    }
+                    else
+                    {
+                        dest = ((int)(((((int)i) - (idx3rd)) - 1) * 2)) + 1;
+                    }
+                }
+            }
+
+            // This keeps a computed row that falls past the bottom from being written outside the
+            // buffer.
+            if (((int)dest) < ((int)(h)))
+            {
+                memcpy((img + ((int)dest) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            }
+        }
+
+        // The result is copied back into the caller's buffer, so the image is reordered in place.
+        // The temporary copy is freed afterwards.
+        memcpy(imgbits, img, ((uint)w * (uint)h));
+
+        free(img);
+    }
+
+    // Reads the next code value from the current image.
+    private unsafe short GetNextCode([In] byte* compbits, [In, Out] int* BitPosition, [In] int CodeSize)
+    {
+        int BitMask = ((1 << ((int)CodeSize)) - 1);
+        // Four bytes are read starting at the byte holding the first bit. A code of up to 12 bits
+        // plus an offset of up to 7 bits fits in those 32 bits.
+        int ByteIndex = ((int)(((int)* BitPosition) / 8));
+
+        // I hope I'm reading 32-bits at a time, or we might be overflowing the buffer;
+        int rval = ((int)(*(((int*)((compbits + ((int)ByteIndex)))))));
+
+        // Shift out any bits we have already read;
+        rval = ((int)(((int)rval) >> (((int)* BitPosition) % 8)));
+
+        // Mask off the bits we want
+        rval = ((int)(((int)rval) & ((int)BitMask)));
+
+        *BitPosition = ((int)(((int)* BitPosition) + ((int)CodeSize)));
+        return ((short)(((int)(rval))));
+    }
+
+    // We need a memory copy of the image because otherwise the copy to
+    // the deinterlaced position will overwrite different parts of the
+    // same image on destination bytes...
+    private unsafe void Interlace([In, Out] byte* imgbits, [In] int w, [In] int h)
+    {
+        int i;
+        byte * interlaced = ((byte*)malloc((uint)(w * h)));
+        if (interlaced == null) return;
+        memset(interlaced, 0, ((uint)w * (uint)h));
+        int idxin = 0;
+        int idxout = 0;
+
+        // Every 8th row starting from 0
+        for (i = 0; i < h; i += 8)
+        {
+            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            ++idxout;
+        }
+
+        // Every 8th row starting from 4
+        for (i = 4; i < h; i += 8)
+        {
+            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            ++idxout;
+        }
+
+        // Every 4th row starting from 2
+        for (i = 2; i < h; i += 4)
+        {
+            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            ++idxout;
+        }
+
+        // Every other row starting from 1
+        for (i = 1; i < h; i += 2)
+        {
+            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            ++idxout;
+        }
+
+        memcpy(imgbits, interlaced, ((uint)w * (uint)h));
+
+        free(interlaced);
+    }
+
+    public unsafe ObnozoGIFFile()
+    {
+        f = IntPtr.Zero;
+        WritingFile = false;
+        AddImage = null;
+        ProgressUpdate = null;
+        g_Comment = null;
+        Animated = false;
+        errormsg = "An unspecified error has occured";
+    }
+
+
+
+
+    void ReleaseImages()
+    {
+        this.FreeImages();
+    }
+
+    public unsafe void CloseFile()
+    {
+        if (WritingFile)
+        {
+            // ';' is the GIF trailer byte. It is written only while a file is being written, and
+            // before fclose, so the stream ends with a valid terminator.
+            putc((int)';', f);
+            WritingFile = false;
+        }
+
+        if (f != IntPtr.Zero)
+        {
+            fclose(f);
+            f = IntPtr.Zero;
+        }
+        Animated = false;
+    }
+
+    public static unsafe void FlipImg([In] byte* inbits, [In, Out] byte* outbits, [In] int w, [In] int h)
+    {
+        for (int i = 0; i < ((int)(h)); ++i)
+        {
+            byte * outrow = (outbits + ((int)i) * ((int)w));
+            // Output row i takes input row h-1-i. The two buffers must not overlap, or rows would
+            // be overwritten before they are read.
+            byte * inrow = (inbits + ((int)(((int)(((int)h) - ((int)i)))) - 1) * ((int)w));
+            memcpy(outrow, inrow, (uint)w);
+        }
+    }
+
+    public unsafe void FreeImage(int Index)
+    {
+        System.IDisposable disposable1;
+        System.IDisposable disposable2;
+        if (Images[ Index ].bits != null)
+        {
+            free(Images[ Index ].bits);
+        }
+
+        if (Images[ Index ].palette != null)
+        {
+            free(Images[ Index ].palette);
+        }
+
+        if (Images[ Index ].GCE != null)
+        {
+            disposable1 = Images[ Index ].GCE as System.IDisposable;
+            if (disposable1 != null)
+            {
+                disposable1.Dispose();
+            }
+        }
+
+        if (Images[ Index ].Comment != null)
+        {
+            free(Images[ Index ].Comment);
+        }
+
+        disposable2 = Images[ Index ] as System.IDisposable;
+        if (disposable2 != null)
+        {
+            disposable2.Dispose();
+        }
+
+        // The entry is removed after its native buffers are freed, so FreeImages can keep freeing
+        // index 0 until the list is empty.
+        Images.RemoveAt(Index);
+    }
+
+    public void FreeImages()
+    {
+        while (Images.Count != 0)
+        {
+            this.FreeImage(0);
+        }
+    }
+
+    [return: System.Runtime.InteropServices.MarshalAs(UnmanagedType.U1)]
+    public unsafe bool WriteComment([In, Out] sbyte * comment)
+    {
+        // An empty or missing comment writes nothing. This avoids emitting an extension with no
+        // data.
+        if (f == IntPtr.Zero || comment == null || *comment == 0)
+        {
+            return false;
+        }
+
+        // 0x21 ('!') introduces an extension, and 254 marks it as a comment extension.
+        putc((int)'!', f);
+        putc((int)254, f);
+
+        byte Length;
+        // A single data sub-block holds at most 255 bytes, so any longer comment is cut at 255
+        // characters.
+        if ( strlen(comment) > (uint)255 )
+        {
+            Length = (byte)255;
+        }
+        else
+        {
+            Length = (byte)strlen( comment );
+        }
+
+        putc((int)Length, f);
+        fwrite(comment, Length, 1, f);
+        // A zero-length sub-block ends the extension.
+        putc((int)0, f);
+
+        return true;
+    }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        {
+            if (b)
+            {
+                this.ReleaseImages();
+            }
+        }
+    }
