@@ -34,6 +34,9 @@ using System.Runtime.InteropServices;
         [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern unsafe uint strlen(sbyte* str);
 
+        [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
+        private static extern unsafe IntPtr fopen(sbyte* filename, sbyte* mode);
+
 
     public class ScreenDescriptor
     {
@@ -498,6 +501,176 @@ using System.Runtime.InteropServices;
             f = IntPtr.Zero;
         }
         Animated = false;
+    }
+
+    // Creates the file and writes the GIF89a header and the logical screen, with no global color
+    // table. An animated file also gets the application extension that loops it forever.
+    public unsafe bool OpenFile([In] sbyte* FileName, [In] int Width, [In] int Height, [In] bool IsAnimated)
+    {
+        sbyte* mode = stackalloc sbyte[3];
+        mode[0] = (sbyte)'w';
+        mode[1] = (sbyte)'b';
+        mode[2] = 0;
+
+        CloseFile();
+        f = fopen(FileName, mode);
+        if (f == IntPtr.Zero)
+        {
+            errormsg = "Could not create the file " + new string(FileName);
+            return false;
+        }
+        WritingFile = true;
+        Animated = IsAnimated;
+
+        ScreenDescriptor Screen = new ScreenDescriptor();
+        Screen.ScreenWidth = (ushort)Width;
+        Screen.ScreenHeight = (ushort)Height;
+        Screen.SetBitsPerPixel(8);
+
+        WriteString("GIF89a");
+        WriteShort(Screen.ScreenWidth);
+        WriteShort(Screen.ScreenHeight);
+        putc(Screen.PackedFields, f);
+        putc(Screen.Background, f);
+        putc(Screen.PixelAspectRatio, f);
+
+        if (Animated)
+        {
+            // The application extension: 11 bytes of name, then a 3-byte sub-block holding 1 and
+            // a loop count of 0, which means forever.
+            putc((int)'!', f);
+            putc(255, f);
+            putc(11, f);
+            WriteString("NETSCAPE2.0");
+            putc(3, f);
+            putc(1, f);
+            WriteShort(0);
+            putc(0, f);
+        }
+        return true;
+    }
+
+    // Writes one image: its graphic control block when GCE is given, its descriptor, a local color
+    // table of 2^BitsPerPixel entries (the first three bytes of each palette entry: R, G, B), and
+    // its LZW data in sub-blocks of at most 255 bytes.
+    public unsafe bool WriteImage([In] byte* bits, [In] uint* palette, [In] int Width, [In] int Height, [In] int BitsPerPixel, [In] GraphicControlExtension GCE)
+    {
+        if (!WritingFile)
+        {
+            return false;
+        }
+
+        if (GCE != null)
+        {
+            putc((int)'!', f);
+            putc(249, f);
+            putc(GCE.BlockSize, f);
+            putc(GCE.PackedFields, f);
+            WriteShort(GCE.Delay);
+            putc(GCE.Transparent, f);
+            putc(0, f);
+        }
+
+        ImageDescriptor Descriptor = new ImageDescriptor();
+        Descriptor.Width = (ushort)Width;
+        Descriptor.Height = (ushort)Height;
+        Descriptor.LocalColorTable(true);
+        Descriptor.PackedFields |= (byte)(BitsPerPixel - 1);
+
+        putc((int)',', f);
+        WriteShort(Descriptor.xPos);
+        WriteShort(Descriptor.yPos);
+        WriteShort(Descriptor.Width);
+        WriteShort(Descriptor.Height);
+        putc(Descriptor.PackedFields, f);
+
+        for (int i = 0; i < (1 << BitsPerPixel); ++i)
+        {
+            fwrite(palette + i, 3, 1, f);
+        }
+
+        putc(BitsPerPixel, f);
+        WriteLZW(bits, Width * Height, BitsPerPixel);
+        putc(0, f);
+
+        return true;
+    }
+
+    // Codes start one bit wider than the pixels, after a clear code. Each code added that needs
+    // another bit widens the codes after it, as a decoder reading them does, and a full table
+    // (4096 codes) is cleared and started again.
+    private unsafe void WriteLZW([In] byte* bits, [In] int count, [In] int BitsPerPixel)
+    {
+        LZWCompressionTable Table = new LZWCompressionTable(BitsPerPixel);
+        ObnozoBitVector Vector;
+        int ClearCode = 1 << BitsPerPixel;
+        int CodeSize = BitsPerPixel + 1;
+        int NextCode = ClearCode + 2;
+        int Prefix = 4095;
+        int Index;
+
+        Module1.InitBitVector(&Vector, count * 2 + 16);
+        Module1.AppendBitVectorCode(&Vector, ClearCode, CodeSize);
+
+        for (int i = 0; i < count; ++i)
+        {
+            if (Table.IsItemInTable(Prefix, bits[i], &Index))
+            {
+                Prefix = Index;
+                continue;
+            }
+
+            Module1.AppendBitVectorCode(&Vector, Prefix, CodeSize);
+            NextCode = Table.Add(Prefix, bits[i]);
+            if (NextCode - 1 == (1 << CodeSize))
+            {
+                ++CodeSize;
+            }
+            if (NextCode == 4096)
+            {
+                Module1.AppendBitVectorCode(&Vector, ClearCode, CodeSize);
+                Table.Init(BitsPerPixel);
+                CodeSize = BitsPerPixel + 1;
+                NextCode = ClearCode + 2;
+            }
+            Prefix = bits[i];
+        }
+
+        Module1.AppendBitVectorCode(&Vector, Prefix, CodeSize);
+        // The decoder adds a code on reading the last one, so the end code may be a bit wider.
+        if (NextCode == (1 << CodeSize) && CodeSize < 12)
+        {
+            ++CodeSize;
+        }
+        Module1.AppendBitVectorCode(&Vector, ClearCode + 1, CodeSize);
+
+        byte* data;
+        int size;
+        Module1.CopyBitVectorBytes(&Vector, &data, &size);
+        for (int offset = 0; offset < size; offset += 255)
+        {
+            int Length = Math.Min(255, size - offset);
+            putc(Length, f);
+            fwrite(data + offset, 1, (uint)Length, f);
+        }
+
+        Module1.delete(data);
+        Module1.FreeBitVector(&Vector);
+        Table.Dispose();
+    }
+
+    private void WriteShort(int value)
+    {
+        putc(value & 255, f);
+        putc((value >> 8) & 255, f);
+    }
+
+    private void WriteString(string text)
+    {
+        foreach (char c in text)
+        {
+            putc((int)c, f);
+        }
     }
 
     public static unsafe void FlipImg([In] byte* inbits, [In, Out] byte* outbits, [In] int w, [In] int h)

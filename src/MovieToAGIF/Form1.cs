@@ -223,10 +223,208 @@ namespace MovieToAGIF
 			trackBar1.Maximum = g_dur;
 		}
 		
+		private void openMovieToolStripMenuItem_Click(System.Object sender, System.EventArgs e)
+		{
+			OpenFileDialog dlg = null;
+			
+			dlg = new OpenFileDialog();
+			dlg.Filter = "Movies|*.avi;*.mpg;*.mpeg;*.wmv;*.mp4;*.mov;*.mkv|All Files|*.*";
+			if (DialogResult.OK == dlg.ShowDialog() && !OpenMovie(dlg.FileName))
+				MessageBox.Show("Could not open the movie " + dlg.FileName, "Open movie");
+			
+			if (null != dlg)
+				dlg.Dispose();
+		}
+		
+		// open a movie and show its first frame; a file that cannot be opened leaves the form as it was
+		internal unsafe bool OpenMovie(string FileName)
+		{
+			int w, h, dur;
+			sbyte* name = MSConvert(FileName);
+			MediaReader* mr = (MediaReader*)Module1.@new((uint)(sizeof(void*) + 12));
+			bool opened = Module1.OpenMediaReader(mr, name);
+			
+			Module1.delete(name);
+			if (!opened)
+			{
+				Module1.CloseMediaReader(mr);
+				Module1.delete(mr);
+				return false;
+			}
+			
+			CloseMovie();
+			m_mr = mr;
+			Module1.GetMediaInfo(m_mr, &w, &h, &dur);
+			g_dur = dur;
+			
+			trackBar1.Minimum = 0;
+			trackBar1.Maximum = g_dur;
+			trackBar1.Value = 0;
+			DurationLbl.Text = MakeTimeString(g_dur);
+			PositionLbl.Text = MakeTimeString(0);
+			
+			// keep the export range inside the movie
+			if (g_End > g_dur)
+				g_End = g_dur;
+			if (g_Start > g_End)
+				g_Start = 0;
+			UpdateSBar();
+			
+			SizeForFrame(w, h);
+			HasOpenMovie = true;
+			UpdateFrame(0);
+			return true;
+		}
+		
+		private unsafe void CloseMovie()
+		{
+			if (null != m_mr)
+			{
+				Module1.CloseMediaReader(m_mr);
+				Module1.delete(m_mr);
+				m_mr = null;
+			}
+		}
+		
+		// show the frame at ms
+		private void UpdateFrame(int ms)
+		{
+			Bitmap frame = ReadFrame(ms);
+			
+			if (null == frame)
+				return;
+			
+			if (null != pictureBox1.Image)
+				pictureBox1.Image.Dispose();
+			pictureBox1.Image = frame;
+		}
+		
+		// the movie's frame at ms, or null when it cannot be read
+		private unsafe Bitmap ReadFrame(int ms)
+		{
+			int w, h, dur;
+			Bitmap bmp = null;
+			BitmapData data = null;
+			bool read;
+			
+			Module1.GetMediaInfo(m_mr, &w, &h, &dur);
+			bmp = new Bitmap(w, h, PixelFormat.Format32bppRgb);
+			data = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppRgb);
+			read = Module1.ReadMediaFrame(m_mr, ms, (uint*)data.Scan0);
+			bmp.UnlockBits(data);
+			
+			if (!read)
+			{
+				bmp.Dispose();
+				return null;
+			}
+			return bmp;
+		}
+		
+		private void ExportFrameMI_Click(System.Object sender, System.EventArgs e)
+		{
+			string error = null;
+			
+			if (!HasOpenMovie)
+				return;
+			
+			SaveDlg.Filter = "GIF Files|*.gif";
+			SaveDlg.DefaultExt = "gif";
+			
+			if (DialogResult.OK == SaveDlg.ShowDialog() && null != (error = ExportFrameGIF(SaveDlg.FileName)))
+				MessageBox.Show(error, "Export");
+		}
+		
+		private void ExportAnimMI_Click(System.Object sender, System.EventArgs e)
+		{
+			string error = null;
+			
+			if (!HasOpenMovie)
+				return;
+			
+			SaveDlg.Filter = "GIF Files|*.gif";
+			SaveDlg.DefaultExt = "gif";
+			
+			if (DialogResult.OK == SaveDlg.ShowDialog() && null != (error = ExportAnimGIF(SaveDlg.FileName)))
+				MessageBox.Show(error, "Export");
+		}
+		
+		// save the frame shown as a one-image GIF; null when written, else what went wrong
+		internal unsafe string ExportFrameGIF(string FileName)
+		{
+			ObnozoGIFFile gif = new ObnozoGIFFile();
+			sbyte* name = MSConvert(FileName);
+			bool written = gif.OpenFile(name, pictureBox1.Image.Width, pictureBox1.Image.Height, false)
+				&& WriteGIFImage(gif, new Bitmap(pictureBox1.Image), null);
+			
+			gif.CloseFile();
+			Module1.delete(name);
+			return written ? null : gif.errormsg;
+		}
+		
+		// save the export range as a looping GIF, a frame every 100 ms shown for 10/100 s
+		internal unsafe string ExportAnimGIF(string FileName)
+		{
+			int w, h, dur;
+			ObnozoGIFFile gif = new ObnozoGIFFile();
+			ObnozoGIFFile.GraphicControlExtension gce = new ObnozoGIFFile.GraphicControlExtension();
+			sbyte* name = MSConvert(FileName);
+			bool written;
+			
+			Module1.GetMediaInfo(m_mr, &w, &h, &dur);
+			gce.Delay = 10;
+			gce.SetDisposalMethod(1);
+			written = gif.OpenFile(name, w, h, true);
+			for (int ms = g_Start; written && ms <= g_End && !Module1.abortFlag; ms += 100)
+			{
+				Bitmap frame = ReadFrame(ms);
+				
+				if (null == frame)
+					gif.errormsg = "Could not read the frame at " + MakeTimeString(ms);
+				written = null != frame && WriteGIFImage(gif, frame, gce);
+			}
+			
+			gif.CloseFile();
+			Module1.delete(name);
+			return written ? null : gif.errormsg;
+		}
+		
+		// cut a frame to a palette of 256 colors and write it as an image of the file
+		private unsafe bool WriteGIFImage(ObnozoGIFFile gif, Bitmap frame, ObnozoGIFFile.GraphicControlExtension gce)
+		{
+			int w = frame.Width, h = frame.Height;
+			BitmapData data = frame.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+			byte* indices = (byte*)Module1.@new((uint)(w * h));
+			uint* palette = (uint*)Module1.@new(256 * 4);
+			bool written;
+			
+			Module1.memset(palette, 0, 256 * 4);
+			Module1.QuantizeFrame((uint*)data.Scan0, w, h, indices, palette);
+			frame.UnlockBits(data);
+			frame.Dispose();
+			
+			written = gif.WriteImage(indices, palette, w, h, 8, gce);
+			Module1.delete(indices);
+			Module1.delete(palette);
+			return written;
+		}
+		
+		private void AboutMI_Click(System.Object sender, System.EventArgs e)
+		{
+			MessageBox.Show(this.Text, "About");
+		}
+		
+		private void Form1_FormClosed(System.Object sender, FormClosedEventArgs e)
+		{
+			CloseMovie();
+			HasOpenMovie = false;
+			Module1.CoUninitialize();
+		}
+		
 		public unsafe void Form1_Load(System.Object sender, System.EventArgs e)
 		{
 			// COM is initialised once on the UI thread when the form loads.
-			Module1.CoInitialize(0);
+			Module1.CoInitialize(null);
 		}
 	}
 }
