@@ -124,7 +124,8 @@ public class GifTests
 		using (Form1 form = Movies.Open(Movies.RedThenBlue))
 		{
 			Assert.Equal("Could not create the file " + missing, form.ExportFrameGIF(missing));
-			Assert.Equal("Could not create the file " + missing, form.ExportAnimGIF(missing));
+			string said = Movies.Answer(missing, Movies.Click(form, "ExportAnimMI"));
+			Assert.Equal("Could not create the file " + missing, said);
 			Assert.Null(form.ExportFrameGIF(Output("after.gif")));
 		}
 	}

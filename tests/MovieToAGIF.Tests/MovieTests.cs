@@ -79,7 +79,8 @@ public class MovieTests
 		using (Form1 form = new Form1())
 		{
 			form.Show();
-			Assert.False(form.OpenMovie(text));
+			string said = Movies.Answer(text, Movies.Click(form, "openMovieToolStripMenuItem"));
+			Assert.Equal("Could not open the movie " + text, said);
 			Assert.False(Movies.Get<bool>(form, "HasOpenMovie"));
 			Assert.Equal("0:00:00 - 0:00:05", Movies.Label(form, "RangeLbl"));
 
@@ -90,6 +91,29 @@ public class MovieTests
 			Assert.Equal(3000, Movies.Get<int>(form, "g_dur"));
 			Movies.Seek(form, 1000);
 			Assert.Equal("0:00:01", Movies.Label(form, "PositionLbl"));
+		}
+	}
+
+	[Fact]
+	public void ExportPngAndJpegSaveTheFrameShownAndTheDebugItemShowsAStillImage()
+	{
+		string png = Path.Combine(Movies.Folder, "frame.png"), jpeg = Path.Combine(Movies.Folder, "frame.jpg");
+		File.Delete(png);
+		File.Delete(jpeg);
+		using (Form1 form = Movies.Open(Movies.TestSource))
+		{
+			Movies.Seek(form, 1000);
+			Color[,] frame = Movies.Frame(Movies.TestSource, 1000, 160, 120);
+			Movies.Answer(png, Movies.Click(form, "ExportPNGMI"));
+			Movies.Answer(jpeg, Movies.Click(form, "ExportJPEGMI"));
+			using (Image saved = Image.FromFile(png))
+				Assert.True(Movies.Difference(saved, frame) < 1);
+			using (Image saved = Image.FromFile(jpeg))
+				Assert.True(Movies.Difference(saved, frame) < 8);
+
+			Movies.Seek(form, 0);
+			Movies.Answer(png, Movies.Click(form, "dEBUGOpenStillImageToolStripMenuItem"));
+			Assert.True(Movies.Difference(Movies.Get<PictureBox>(form, "pictureBox1").Image, frame) < 1);
 		}
 	}
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using MovieToAGIF;
@@ -88,6 +89,43 @@ static class Movies
 	internal static string Label(Form1 form, string name)
 	{
 		return Get<ToolStripStatusLabel>(form, name).Text;
+	}
+
+	// run action, answering its modal dialogs as a user does: a file dialog with fileName, a message box
+	// with OK; gives what the last message box said
+	internal static string Answer(string fileName, Action action)
+	{
+		string said = null;
+		Form typedIn = null;
+		Timer timer = new Timer();
+		timer.Interval = 200;
+		timer.Tick += (sender, e) =>
+		{
+			Form dialog = Application.OpenForms.Cast<Form>().LastOrDefault(form => form.Modal);
+			ComboBox name = (null == dialog) ? null : dialog.Controls.OfType<ComboBox>().FirstOrDefault(box => box.DropDownStyle == ComboBoxStyle.DropDown);
+			if (null == dialog)
+				return;
+			// the file name is typed one tick before the dialog is accepted
+			if (null != name && typedIn != dialog)
+			{
+				name.Text = fileName;
+				typedIn = dialog;
+				return;
+			}
+			FieldInfo text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+			if (null != text)
+				said = (string)text.GetValue(dialog);
+			dialog.AcceptButton.PerformClick();
+		};
+		timer.Start();
+		action();
+		timer.Dispose();
+		return said;
+	}
+
+	internal static Action Click(Form1 form, string item)
+	{
+		return Get<ToolStripMenuItem>(form, item).PerformClick;
 	}
 
 	// move the seek bar as a user does

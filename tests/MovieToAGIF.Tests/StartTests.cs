@@ -30,4 +30,15 @@ public class StartTests
 		Assert.Equal("0:00:00 - 0:00:05", range);
 		Assert.Equal(0, result);
 	}
+
+	[Fact]
+	public void AboutShowsTheProgramsName()
+	{
+		using (Form1 form = new Form1())
+		{
+			form.Show();
+			string said = Movies.Answer(null, Movies.Click(form, "AboutMI"));
+			Assert.Equal("Movie to Animated GIF Converter", said);
+		}
+	}
 }
