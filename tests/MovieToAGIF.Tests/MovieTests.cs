@@ -16,9 +16,9 @@ public class MovieTests
 			Assert.Equal("0:00:03", Movies.Label(form, "DurationLbl"));
 			Assert.Equal("0:00:00 - 0:00:03", Movies.Label(form, "RangeLbl"));
 			Assert.Equal(3000, Movies.Get<TrackBar>(form, "trackBar1").Maximum);
-			Assert.Equal(160, picture.Width);
+			Assert.Equal(162, picture.Width);
 			Assert.Equal(120, picture.Height);
-			Assert.True(Movies.Difference(picture.Image, Movies.Frame(Movies.TestSource, 0, 160, 120)) < 1);
+			Assert.True(Movies.Difference(picture.Image, Movies.Frame(Movies.TestSource, 0, 162, 120)) < 1);
 		}
 	}
 
@@ -30,8 +30,8 @@ public class MovieTests
 			Movies.Seek(form, 2000);
 			Image shown = Movies.Get<PictureBox>(form, "pictureBox1").Image;
 			Assert.Equal("0:00:02", Movies.Label(form, "PositionLbl"));
-			Assert.True(Movies.Difference(shown, Movies.Frame(Movies.TestSource, 2000, 160, 120)) < 1);
-			Assert.True(Movies.Difference(shown, Movies.Frame(Movies.TestSource, 0, 160, 120)) > 20);
+			Assert.True(Movies.Difference(shown, Movies.Frame(Movies.TestSource, 2000, 162, 120)) < 1);
+			Assert.True(Movies.Difference(shown, Movies.Frame(Movies.TestSource, 0, 162, 120)) > 20);
 
 			// the end of the movie still shows its last frame
 			Movies.Seek(form, 3000);
@@ -103,7 +103,7 @@ public class MovieTests
 		using (Form1 form = Movies.Open(Movies.TestSource))
 		{
 			Movies.Seek(form, 1000);
-			Color[,] frame = Movies.Frame(Movies.TestSource, 1000, 160, 120);
+			Color[,] frame = Movies.Frame(Movies.TestSource, 1000, 162, 120);
 			Movies.Answer(png, Movies.Click(form, "ExportPNGMI"));
 			Movies.Answer(jpeg, Movies.Click(form, "ExportJPEGMI"));
 			using (Image saved = Image.FromFile(png))

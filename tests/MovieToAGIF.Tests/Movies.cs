@@ -16,8 +16,8 @@ static class Movies
 {
 	internal static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "MovieToAGIF.Tests")).FullName;
 
-	// 3 s, 160x120, a changing picture
-	internal static readonly string TestSource = Make("testsrc.mp4", "testsrc=size=160x120:rate=25:duration=3");
+	// 3 s, 162x120 (rows of 486 bytes, which DirectShow pads), a changing picture
+	internal static readonly string TestSource = Make("testsrc.mp4", "testsrc=size=162x120:rate=25:duration=3");
 	// 1.5 s of red, then 1.5 s of blue
 	internal static readonly string RedThenBlue = Make("redblue.mp4", "color=red:size=160x120:rate=25:duration=1.5[r];color=blue:size=160x120:rate=25:duration=1.5[b];[r][b]concat");
 
