@@ -1004,8 +1004,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Layout: offset 0 holds the wide buffer and the next pointer-sized slot a second buffer pointer. Both start
-	/// null, which means an empty string.
+	/// Layout: offset 0 holds the wide buffer and the pointer-sized slot after it a second
+	/// buffer pointer. Both start null, which means an empty string.
 	/// </summary>
 	internal unsafe static EOStringU* InitEmptyString(EOStringU* text)
 	{
@@ -2609,8 +2609,8 @@ internal partial class Module1
 	internal unsafe static void BuildOctreePalette(ObnozoOctreeQuantize* quantizer, ObnozoOctreeQuantize.Node* tree, int* palette, int* index)
 	{
 		// A nonzero first byte marks a leaf. Its colour is the channel sums divided by its pixel
-		// count, and its palette index is written back into the byte after its next pointer so the leaf can
-		// later be mapped to its entry.
+		// count, and its palette index is written back into the byte after its next pointer, so
+		// the leaf can later be mapped to its entry.
 		if (*(byte*)tree != 0)
 		{
 			uint pixelCount = *(uint*)((byte*)tree + 4);
