@@ -31,6 +31,9 @@ internal struct ObnozoOctreeQuantize
 
 internal partial class Module1
 {
+	// An animated export stops at the next frame once this is set; Form1's constructor clears it.
+	internal static bool abortFlag;
+
 	internal unsafe static void AddColorToOctree(ObnozoOctreeQuantize* quantizer, ObnozoOctreeQuantize.Node** node, byte blue, byte green, byte red, int colorBits, int level, int* leafCount, ObnozoOctreeQuantize.Node** reducibleNodes)
 	{
 		if (*node == null)

@@ -4,9 +4,9 @@ using System.Runtime.InteropServices;
 using System.Security;
 using CrtImplementationDetails;
 
-// The C runtime's start-up, exit, locale and std::list members that Module1's runtime code names.
-// Nothing in the C# program runs that start-up code, so they are declared as the runtime's other
-// members are, without bodies.
+// The C runtime's start-up, exit, locale and std::list members that Module1's runtime code names,
+// and the allocation function that Form1 calls. Nothing in the C# program runs that start-up code,
+// so its members are declared as the runtime's other members are, without bodies.
 internal partial class Module1
 {
 	[FixedAddressValueType]
@@ -44,9 +44,6 @@ internal partial class Module1
 
 	[FixedAddressValueType]
 	internal static uint exitListSize;
-
-	// Set when an export is to stop; Form1 clears it when it starts.
-	internal static bool abortFlag;
 
 	[DllImport("msvcrt.dll", EntryPoint = "malloc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
