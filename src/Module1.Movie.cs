@@ -22,8 +22,7 @@ internal struct DSVideoObject
 }
 
 /// <summary>
-/// Layout: the DSVideoObject pointer at offset 0, then the width, height and length in ms as ints
-/// after it.
+/// Layout: the DSVideoObject pointer at offset 0.
 /// </summary>
 internal struct MediaReader
 {
@@ -48,22 +47,15 @@ internal partial class Module1
 		InitFromAnsi(&name, fileName);
 		bool opened = OpenVideoObject(videoObject, *(char**)&name);
 		ClearString(&name);
-		if (opened)
-		{
-			int* info = (int*)((byte*)reader + sizeof(void*));
-			info[0] = *(int*)((byte*)videoObject + 6 * sizeof(void*));
-			info[1] = *(int*)((byte*)videoObject + 6 * sizeof(void*) + 4);
-			info[2] = (int)(*(long*)((byte*)videoObject + 6 * sizeof(void*) + 8) / 10000);
-		}
 		return opened;
 	}
 
 	internal unsafe static void GetMediaInfo(MediaReader* reader, int* width, int* height, int* durationMS)
 	{
-		int* info = (int*)((byte*)reader + sizeof(void*));
-		*width = info[0];
-		*height = info[1];
-		*durationMS = info[2];
+		byte* info = (byte*)(*(DSVideoObject**)reader) + 6 * sizeof(void*);
+		*width = *(int*)info;
+		*height = *(int*)(info + 4);
+		*durationMS = (int)(*(long*)(info + 8) / 10000);
 	}
 
 	/// <summary>
@@ -73,7 +65,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool ReadMediaFrame(MediaReader* reader, int ms, uint* bits32)
 	{
-		int* info = (int*)((byte*)reader + sizeof(void*));
+		int* info = (int*)((byte*)(*(DSVideoObject**)reader) + 6 * sizeof(void*));
 		int size;
 		byte* bits24 = null;
 		byte* padded = GetVideoFrame(*(DSVideoObject**)reader, (long)ms * 10000, &size);

@@ -241,7 +241,7 @@ namespace MovieToAGIF
 		{
 			int w, h, dur;
 			sbyte* name = MSConvert(FileName);
-			MediaReader* mr = (MediaReader*)Module1.@new((uint)(sizeof(void*) + 12));
+			MediaReader* mr = (MediaReader*)Module1.@new((uint)sizeof(void*));
 			bool opened = Module1.OpenMediaReader(mr, name);
 			
 			Module1.delete(name);
@@ -323,19 +323,16 @@ namespace MovieToAGIF
 		
 		private void ExportFrameMI_Click(System.Object sender, System.EventArgs e)
 		{
-			string error = null;
-			
-			if (!HasOpenMovie)
-				return;
-			
-			SaveDlg.Filter = "GIF Files|*.gif";
-			SaveDlg.DefaultExt = "gif";
-			
-			if (DialogResult.OK == SaveDlg.ShowDialog() && null != (error = ExportFrameGIF(SaveDlg.FileName)))
-				MessageBox.Show(error, "Export");
+			ExportGIF(ExportFrameGIF);
 		}
 		
 		private void ExportAnimMI_Click(System.Object sender, System.EventArgs e)
+		{
+			ExportGIF(ExportAnimGIF);
+		}
+		
+		// ask for a .gif file and hand its name to export, showing what went wrong
+		private void ExportGIF(Func<string, string> export)
 		{
 			string error = null;
 			
@@ -345,7 +342,7 @@ namespace MovieToAGIF
 			SaveDlg.Filter = "GIF Files|*.gif";
 			SaveDlg.DefaultExt = "gif";
 			
-			if (DialogResult.OK == SaveDlg.ShowDialog() && null != (error = ExportAnimGIF(SaveDlg.FileName)))
+			if (DialogResult.OK == SaveDlg.ShowDialog() && null != (error = export(SaveDlg.FileName)))
 				MessageBox.Show(error, "Export");
 		}
 		
