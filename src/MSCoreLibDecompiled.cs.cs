@@ -1017,6 +1017,12 @@ internal partial class Module1
 	internal unsafe static EOStringU* InitFromString(EOStringU* text, EOStringU* source)
 	{
 		*(void**)((byte*)text + sizeof(void*)) = null;
+		// An empty source has a null buffer, and so does the copy.
+		if (*(char**)source == null)
+		{
+			*(char**)text = null;
+			return text;
+		}
 		int count = GetWideLength(source) + 1;
 		int size = (((uint)count <= 2147483647u) ? (count * 2) : (-1));
 		*(char**)text = (char*)@new((uint)size);
@@ -1074,7 +1080,17 @@ internal partial class Module1
 
 	internal unsafe static EOStringU* AssignString(EOStringU* text, EOStringU* source)
 	{
+		// Assigning a string to itself would free the buffer it copies from. An empty source
+		// leaves the freed string empty.
+		if (text == source)
+		{
+			return text;
+		}
 		FreeStringBuffers(text);
+		if (*(char**)source == null)
+		{
+			return text;
+		}
 		uint count = (uint)(GetWideLength(source) + 1);
 		uint size = ((count <= 2147483647u) ? (count * 2u) : uint.MaxValue);
 		*(char**)text = (char*)@new(size);
@@ -1678,9 +1694,9 @@ internal partial class Module1
 		}
 		int width = srcrect[2] - srcrect[0];
 		int height = srcrect[3] - srcrect[1];
-		// An empty rectangle, one that starts past the source, or a null buffer returns without
-		// copying.
-		if (width == 0 || height == 0 || srcrect[0] >= srcw || srcrect[1] >= srch || srcimg == null || destimg == null)
+		// An empty rectangle, one that starts past the source or ends before it, or a null buffer
+		// returns without copying.
+		if (width == 0 || height == 0 || srcrect[0] >= srcw || srcrect[1] >= srch || srcrect[2] <= 0 || srcrect[3] <= 0 || srcimg == null || destimg == null)
 		{
 			return;
 		}
@@ -1788,6 +1804,7 @@ internal partial class Module1
 			diffR = ((colorR - entryR < 0) ? (entryR - colorR) : (colorR - entryR));
 			diffG = ((colorG - entryG < 0) ? (entryG - colorG) : (colorG - entryG));
 			diffB = ((colorB - entryB < 0) ? (entryB - colorB) : (colorB - entryB));
+			entryA = (int)(((uint)palette[i] & 0xFF000000u) >> 24);
 			int error;
 			if (ignoreAlpha)
 			{
@@ -1795,7 +1812,6 @@ internal partial class Module1
 			}
 			else
 			{
-				entryA = (int)(((uint)palette[i] & 0xFF000000u) >> 24);
 				diffA = ((colorA - entryA < 0) ? (entryA - colorA) : (colorA - entryA));
 				error = diffR + diffG + diffB + diffA;
 			}
@@ -2246,9 +2262,9 @@ internal partial class Module1
 			rect[1] = rect[3];
 			rect[3] = swap;
 		}
-		// Fails when the rectangle is empty or lies wholly left of or above the image. Parts of
-		// the rectangle outside the image stay zero in the output.
-		if (rect[2] < 0 || rect[3] < 0 || rect[0] - rect[2] == 0 || rect[1] - rect[3] == 0)
+		// Fails when the rectangle is empty or lies wholly left of, right of or above the image.
+		// Parts of the rectangle outside the image stay zero in the output.
+		if (rect[2] < 0 || rect[3] < 0 || rect[0] >= width || rect[0] - rect[2] == 0 || rect[1] - rect[3] == 0)
 		{
 			*output = null;
 			return false;

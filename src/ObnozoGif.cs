@@ -73,8 +73,8 @@ using System.Runtime.InteropServices;
         public void SetBitsPerPixel(int bpp)
         {
             bpp -= ((int)(1));
-            // For example, bpp 8 stores 7 in bits 0-2 and ORs 7<<4 = 0x70 into bits 4-6.
-            PackedFields &= ((byte)(248));
+            // For example, bpp 8 stores 7 in bits 0-2 and 7<<4 = 0x70 in bits 4-6.
+            PackedFields &= ((byte)(136));
             PackedFields |= ((byte)(bpp));
             bpp <<= 4;
             PackedFields |= ((byte)(bpp));
@@ -777,6 +777,7 @@ using System.Runtime.InteropServices;
             if (b)
             {
                 this.ReleaseImages();
+                this.CloseFile();
             }
         }
     }

@@ -74,6 +74,7 @@ namespace MovieToAGIF
 				bmp = new Bitmap(pictureBox1.Image);
 				
 				bmp.Save(SaveDlg.FileName, System.Drawing.Imaging.ImageFormat.Png);
+				bmp.Dispose();
 			}
 		}
 		
@@ -204,6 +205,7 @@ namespace MovieToAGIF
 				bmp = new Bitmap(pictureBox1.Image);
 				
 				bmp.Save(SaveDlg.FileName, System.Drawing.Imaging.ImageFormat.Jpeg);
+				bmp.Dispose();
 			}
 		}
 		
