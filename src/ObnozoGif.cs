@@ -281,9 +281,9 @@ using System.Runtime.InteropServices;
             size = ((short)(0));
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (b)
+            if (disposing)
             {
                 this.FreeIndices();
             }
@@ -298,7 +298,7 @@ using System.Runtime.InteropServices;
 
     public class Image
     {
-        public int Width2, Height2;
+        public int Width, Height;
         public unsafe byte* bits;
         public unsafe uint* palette;
         public ushort xPos, yPos;
@@ -307,8 +307,8 @@ using System.Runtime.InteropServices;
 
         public unsafe Image()
         {
-    	    Width2 = 0;
-    	    Height2 = 0;
+    	    Width = 0;
+    	    Height = 0;
     	    bits = null;
     	    xPos = 0;
     	    yPos = 0;
@@ -331,10 +331,10 @@ using System.Runtime.InteropServices;
 
     public readonly List<Image> Images = new List<Image>();
 
-     public AICB AddImage = null;
+     public AddImageCallback AddImage = null;
      public ProgressCallback ProgressUpdate = null;
 
-    public unsafe delegate void AICB([In] int w, [In] int h, [In] byte* bits, [In] int* palette, [In] ushort xPos, [In] ushort yPos, [In, Out ] sbyte* Comment);
+    public unsafe delegate void AddImageCallback([In] int w, [In] int h, [In] byte* bits, [In] int* palette, [In] ushort xPos, [In] ushort yPos, [In, Out ] sbyte* Comment);
     public delegate void ProgressCallback(int NumImgsLoaded);
 
      private unsafe void DeInterlace([In, Out] byte* imgbits, [In] int w, [In] int h)
@@ -354,15 +354,15 @@ using System.Runtime.InteropServices;
         // These are the last stored-row indices of each pass. For h=16, rows 0-1 come from pass 1
         // (display rows 0 and 8). Up to idx2nd=3 is pass 2 (4 and 12), up to idx3rd=7 is pass 3
         // (2, 6, 10, 14), and rows 8-15 go to 1, 3, ..., 15.
-        int Width32s = (h - 1) / 8;
+        int idx1st = (h - 1) / 8;
 
-        int idx2nd = Width32s + (h + 3) / 8;
+        int idx2nd = idx1st + (h + 3) / 8;
         int idx3rd = idx2nd + (h + 1) / 4;
 
         for (i = 0; i < h; ++i)
         {
             int dest;
-            if (((int)i) <= ((int)(Width32s)))
+            if (((int)i) <= ((int)(idx1st)))
             {
                 dest = ((int)(((int)i) * 8));
             }
@@ -370,7 +370,7 @@ using System.Runtime.InteropServices;
             {
                 if (((int)i) <= ((int)(idx2nd)))
                 {
-                    dest = ((int)(((((int)i) - (Width32s)) - 1) * 8)) + 4;
+                    dest = ((int)(((((int)i) - (idx1st)) - 1) * 8)) + 4;
                 }
                 else
                 {
@@ -772,9 +772,9 @@ using System.Runtime.InteropServices;
             GC.SuppressFinalize(this);
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool b)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (b)
+            if (disposing)
             {
                 this.ReleaseImages();
                 this.CloseFile();
