@@ -49,35 +49,35 @@ using System.Runtime.InteropServices;
 
         public ScreenDescriptor()
         {
-		ScreenWidth = ((ushort)(0));
-		ScreenHeight = ((ushort)(0));
-		PackedFields = ((byte)(0));
-		Background = ((byte)(0));
-		PixelAspectRatio = ((byte)(0));
+		ScreenWidth = 0;
+		ScreenHeight = 0;
+		PackedFields = 0;
+		Background = 0;
+		PixelAspectRatio = 0;
         }
 
         public int GetBitsPerPixel()
         {
             // The low 3 bits store bits-per-pixel minus one, so a value of 7 means 8 bpp and a
             // 256-entry table.
-            int bpp = ((int)PackedFields & 7);
-            bpp += ((int)(1));
-            return ((int)(bpp));
+            int bpp = PackedFields & 7;
+            bpp += 1;
+            return bpp;
         }
 
         public bool HasColorTable()
         {
-            return (((uint)PackedFields & 128) != ((uint)0));
+            return (PackedFields & 128) != 0;
         }
 
         public void SetBitsPerPixel(int bpp)
         {
-            bpp -= ((int)(1));
+            bpp -= 1;
             // For example, bpp 8 stores 7 in bits 0-2 and 7<<4 = 0x70 in bits 4-6.
-            PackedFields &= ((byte)(136));
-            PackedFields |= ((byte)(bpp));
+            PackedFields &= 136;
+            PackedFields |= (byte)bpp;
             bpp <<= 4;
-            PackedFields |= ((byte)(bpp));
+            PackedFields |= (byte)bpp;
         }
     };
 
@@ -91,24 +91,24 @@ using System.Runtime.InteropServices;
 
         public ImageDescriptor()
         {
-		xPos = ((ushort)(0));
-		yPos = ((ushort)(0));
-		Width = ((ushort)(0));
-		Height = ((ushort)(0));
-		PackedFields = ((byte)(0));
+		xPos = 0;
+		yPos = 0;
+		Width = 0;
+		Height = 0;
+		PackedFields = 0;
         }
 
         public bool Interlaced()
         {
             // Bit 6 (0x40) is the interlace flag, and bit 7 (0x80) marks a local color table.
-            return (((uint)PackedFields & 64) != ((uint)0));
+            return (PackedFields & 64) != 0;
         }
 
         public void Interlaced(bool SetInterlaced)
         {
             if (SetInterlaced)
             {
-                PackedFields |= ((byte)(64));
+                PackedFields |= 64;
             }
             else
             {
@@ -120,7 +120,7 @@ using System.Runtime.InteropServices;
         {
             if (SetHasLCT)
             {
-                PackedFields |= ((byte)(128));
+                PackedFields |= 128;
             }
             else
             {
@@ -130,7 +130,7 @@ using System.Runtime.InteropServices;
 
         public bool LocalColorTable()
         {
-            return (((uint)PackedFields & 128) != ((uint)0));
+            return (PackedFields & 128) != 0;
         }
 
     }
@@ -146,18 +146,17 @@ using System.Runtime.InteropServices;
         {
 		// The graphic control block's data is always 4 bytes: packed fields, a 2-byte delay and
 		// the transparent index.
-		BlockSize = ((byte)(4));
-		PackedFields = ((byte)(0));
-		Delay = ((ushort)(0));
-		Transparent = ((byte)(0));
+		BlockSize = 4;
+		PackedFields = 0;
+		Delay = 0;
+		Transparent = 0;
         }
 
         public int GetDisposalMethod()
         {
             // The disposal method sits in bits 2-4 of the packed byte, so values range from 0 to
             // 7.
-            int r = (ushort)(((uint)PackedFields & 28) >> 2);
-            return ((int)((r)));
+            return (PackedFields & 28) >> 2;
         }
 
         public bool HasTransparency()
@@ -170,13 +169,13 @@ using System.Runtime.InteropServices;
             PackedFields &= unchecked((byte)(~28));
             // Only the low 3 bits of method are kept, so a larger value cannot spill into the
             // neighbouring flags.
-            PackedFields |= ((byte)((((uint)(method & 7)) << 2)));
+            PackedFields |= (byte)((method & 7) << 2);
         }
 
         public void SetTransparency(bool HasTransparency)
         {
             if (HasTransparency)
-                PackedFields |= ((byte)(1));
+                PackedFields |= 1;
             else
                 PackedFields &= unchecked((byte)(~1));
         }
@@ -195,10 +194,10 @@ using System.Runtime.InteropServices;
             {
                 // Filling every byte with 0xFF makes each short slot read as -1, which is the
                 // "empty" marker that IsItemInTable tests for.
-                memset(indices, (int)(-1), ((uint)1048576 * sizeof(short)));
+                memset(indices, -1, 1048576 * sizeof(short));
             }
 
-            size = ((short)(0));
+            size = 0;
         }
 
         int Hash(int PrefixIndex, byte K)
@@ -206,19 +205,19 @@ using System.Runtime.InteropServices;
             // The prefix takes the low 12 bits and K the bits above it, so a prefix up to 4095
             // with a byte K gives at most 255<<12 | 4095 = 1048575. Every such pair lands in its
             // own slot of the 1048576-entry table.
-            int hash = ((int)K) << 12;
+            int hash = K << 12;
             hash |= PrefixIndex;
 
             // For prefixes within 12 bits this modulo never changes the value. It only keeps a
             // larger prefix inside the table.
             hash %= 1048576;
 
-            return ((int)(hash));
+            return hash;
         }
 
         public unsafe LZWCompressionTable(int BitsPerPixel)
         {
-            indices = (short*)malloc((uint)(1048576 * sizeof(short)));
+            indices = (short*)malloc(1048576 * sizeof(short));
 
             Init(BitsPerPixel);
         }
@@ -230,10 +229,10 @@ using System.Runtime.InteropServices;
             // For example, with BitsPerPixel 8 there are 256 root codes, ClearCode is 256, EOICode
             // is 257 and the first new code is 258.
             int InitPixel = 1 << BitsPerPixel;
-            ClearCode = ((int)(1) << BitsPerPixel);
-            EOICode = ((int)(ClearCode) + 1);
+            ClearCode = 1 << BitsPerPixel;
+            EOICode = ClearCode + 1;
 
-            size = ((short)(0));
+            size = 0;
 
             // Add in the default colors indices
             for (int i = 0; i < InitPixel; ++i)
@@ -241,22 +240,22 @@ using System.Runtime.InteropServices;
 
             // This skips past ClearCode and EOICode, so the next Add hands out the first free code
             // after them.
-            size = ((short)(InitPixel + 2));
+            size = (short)(InitPixel + 2);
         }
 
         public unsafe bool IsItemInTable(int PrefixIndex, byte K, int* OutIndex)
         {
             // Prefix 4095 means "no prefix yet", so a single pixel value is its own code.
-            if (PrefixIndex == ((int)(4095)))
+            if (PrefixIndex == 4095)
             {
-                *OutIndex = ((int)(K));
+                *OutIndex = K;
                 return true;
             }
             int hash = Hash(PrefixIndex, K);
 
-            if (indices[hash] != ((short)(-1)))
+            if (indices[hash] != -1)
             {
-                *OutIndex = ((int)indices[hash]);
+                *OutIndex = indices[hash];
                 return true;
             }
 
@@ -266,19 +265,19 @@ using System.Runtime.InteropServices;
         public unsafe int Add(int PrefixIndex, byte K)
         {
             int CurIndex = Hash(PrefixIndex, K);
-            indices[CurIndex] = ((short)(size));
-            size = ((short)(((int)size) + 1));
+            indices[CurIndex] = size;
+            size = (short)(size + 1);
 
             // This returns the count after the insert, which is one more than the code just
             // stored.
-            return ((int)(((int)size)));
+            return size;
         }
 
         private unsafe void FreeIndices()
         {
             free(indices);
 
-            size = ((short)(0));
+            size = 0;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
@@ -344,7 +343,7 @@ using System.Runtime.InteropServices;
         // We need a memory copy of the image because otherwise the copy to 
         // the deinterlaced position will overwrite different parts of the
         // same image on destination bytes...
-        byte * img = ((byte*)malloc((uint)(w * h)));
+        byte * img = (byte*)malloc((uint)(w * h));
 
         if (img == null) return;
 
@@ -362,34 +361,34 @@ using System.Runtime.InteropServices;
         for (i = 0; i < h; ++i)
         {
             int dest;
-            if (((int)i) <= ((int)(idx1st)))
+            if (i <= idx1st)
             {
-                dest = ((int)(((int)i) * 8));
+                dest = i * 8;
             }
             else
             {
-                if (((int)i) <= ((int)(idx2nd)))
+                if (i <= idx2nd)
                 {
-                    dest = ((int)(((((int)i) - (idx1st)) - 1) * 8)) + 4;
+                    dest = (i - idx1st - 1) * 8 + 4;
                 }
                 else
                 {
-                    if (((int)i) <= ((int)(idx3rd)))
+                    if (i <= idx3rd)
                     {
-                        dest = ((int)(((((int)i) - (idx2nd)) - 1) * 4)) + 2;
+                        dest = (i - idx2nd - 1) * 4 + 2;
                     }
                     else
                     {
-                        dest = ((int)(((((int)i) - (idx3rd)) - 1) * 2)) + 1;
+                        dest = (i - idx3rd - 1) * 2 + 1;
                     }
                 }
             }
 
             // This keeps a computed row that falls past the bottom from being written outside the
             // buffer.
-            if (((int)dest) < ((int)(h)))
+            if (dest < h)
             {
-                memcpy((img + ((int)dest) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+                memcpy(img + dest * w, imgbits + i * w, (uint)w);
             }
         }
 
@@ -403,22 +402,22 @@ using System.Runtime.InteropServices;
     // Reads the next code value from the current image.
     private unsafe short GetNextCode([In] byte* compbits, [In, Out] int* BitPosition, [In] int CodeSize)
     {
-        int BitMask = ((1 << ((int)CodeSize)) - 1);
+        int BitMask = (1 << CodeSize) - 1;
         // Four bytes are read starting at the byte holding the first bit. A code of up to 12 bits
         // plus an offset of up to 7 bits fits in those 32 bits.
-        int ByteIndex = ((int)(((int)* BitPosition) / 8));
+        int ByteIndex = *BitPosition / 8;
 
         // I hope I'm reading 32-bits at a time, or we might be overflowing the buffer;
-        int rval = ((int)(*(((int*)((compbits + ((int)ByteIndex)))))));
+        int rval = *(int*)(compbits + ByteIndex);
 
         // Shift out any bits we have already read;
-        rval = ((int)(((int)rval) >> (((int)* BitPosition) % 8)));
+        rval = rval >> (*BitPosition % 8);
 
         // Mask off the bits we want
-        rval = ((int)(((int)rval) & ((int)BitMask)));
+        rval = rval & BitMask;
 
-        *BitPosition = ((int)(((int)* BitPosition) + ((int)CodeSize)));
-        return ((short)(((int)(rval))));
+        *BitPosition = *BitPosition + CodeSize;
+        return (short)rval;
     }
 
     // We need a memory copy of the image because otherwise the copy to
@@ -427,7 +426,7 @@ using System.Runtime.InteropServices;
     private unsafe void Interlace([In, Out] byte* imgbits, [In] int w, [In] int h)
     {
         int i;
-        byte * interlaced = ((byte*)malloc((uint)(w * h)));
+        byte * interlaced = (byte*)malloc((uint)(w * h));
         if (interlaced == null) return;
         memset(interlaced, 0, ((uint)w * (uint)h));
         int idxin = 0;
@@ -436,28 +435,28 @@ using System.Runtime.InteropServices;
         // Every 8th row starting from 0
         for (i = 0; i < h; i += 8)
         {
-            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            memcpy(interlaced + idxout * w, imgbits + i * w, (uint)w);
             ++idxout;
         }
 
         // Every 8th row starting from 4
         for (i = 4; i < h; i += 8)
         {
-            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            memcpy(interlaced + idxout * w, imgbits + i * w, (uint)w);
             ++idxout;
         }
 
         // Every 4th row starting from 2
         for (i = 2; i < h; i += 4)
         {
-            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            memcpy(interlaced + idxout * w, imgbits + i * w, (uint)w);
             ++idxout;
         }
 
         // Every other row starting from 1
         for (i = 1; i < h; i += 2)
         {
-            memcpy((interlaced + ((int)idxout) * ((int)w)), (imgbits + ((int)i) * ((int)w)), (uint)w);
+            memcpy(interlaced + idxout * w, imgbits + i * w, (uint)w);
             ++idxout;
         }
 
@@ -491,7 +490,7 @@ using System.Runtime.InteropServices;
         {
             // ';' is the GIF trailer byte. It is written only while a file is being written, and
             // before fclose, so the stream ends with a valid terminator.
-            putc((int)';', f);
+            putc(';', f);
             WritingFile = false;
         }
 
@@ -538,7 +537,7 @@ using System.Runtime.InteropServices;
         {
             // The application extension: 11 bytes of name, then a 3-byte sub-block holding 1 and
             // a loop count of 0, which means forever.
-            putc((int)'!', f);
+            putc('!', f);
             putc(255, f);
             putc(11, f);
             WriteString("NETSCAPE2.0");
@@ -562,7 +561,7 @@ using System.Runtime.InteropServices;
 
         if (GCE != null)
         {
-            putc((int)'!', f);
+            putc('!', f);
             putc(249, f);
             putc(GCE.BlockSize, f);
             putc(GCE.PackedFields, f);
@@ -577,7 +576,7 @@ using System.Runtime.InteropServices;
         Descriptor.LocalColorTable(true);
         Descriptor.PackedFields |= (byte)(BitsPerPixel - 1);
 
-        putc((int)',', f);
+        putc(',', f);
         WriteShort(Descriptor.xPos);
         WriteShort(Descriptor.yPos);
         WriteShort(Descriptor.Width);
@@ -669,18 +668,18 @@ using System.Runtime.InteropServices;
     {
         foreach (char c in text)
         {
-            putc((int)c, f);
+            putc(c, f);
         }
     }
 
     public static unsafe void FlipImg([In] byte* inbits, [In, Out] byte* outbits, [In] int w, [In] int h)
     {
-        for (int i = 0; i < ((int)(h)); ++i)
+        for (int i = 0; i < h; ++i)
         {
-            byte * outrow = (outbits + ((int)i) * ((int)w));
+            byte * outrow = outbits + i * w;
             // Output row i takes input row h-1-i. The two buffers must not overlap, or rows would
             // be overwritten before they are read.
-            byte * inrow = (inbits + ((int)(((int)(((int)h) - ((int)i)))) - 1) * ((int)w));
+            byte * inrow = inbits + (h - i - 1) * w;
             memcpy(outrow, inrow, (uint)w);
         }
     }
@@ -743,25 +742,25 @@ using System.Runtime.InteropServices;
         }
 
         // 0x21 ('!') introduces an extension, and 254 marks it as a comment extension.
-        putc((int)'!', f);
-        putc((int)254, f);
+        putc('!', f);
+        putc(254, f);
 
         byte Length;
         // A single data sub-block holds at most 255 bytes, so any longer comment is cut at 255
         // characters.
-        if ( strlen(comment) > (uint)255 )
+        if ( strlen(comment) > 255 )
         {
-            Length = (byte)255;
+            Length = 255;
         }
         else
         {
             Length = (byte)strlen( comment );
         }
 
-        putc((int)Length, f);
+        putc(Length, f);
         fwrite(comment, Length, 1, f);
         // A zero-length sub-block ends the extension.
-        putc((int)0, f);
+        putc(0, f);
 
         return true;
     }
