@@ -366,7 +366,7 @@ internal partial class Module1
 		{
 			result = 1;
 		}
-		return (byte)result != 0;
+		return result != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -395,7 +395,7 @@ internal partial class Module1
 		{
 			result = 1;
 		}
-		return (byte)result != 0;
+		return result != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -436,7 +436,7 @@ internal partial class Module1
 		{
 			result = 0;
 		}
-		return (byte)result != 0;
+		return result != 0;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -673,8 +673,7 @@ internal partial class Module1
 	{
 		// The message string sits at byte offset 12 in the exception object, as it does in
 		// GetRuntimeErrorMessage.
-		sbyte* result = GetNativeStringChars((std.NativeString*)((byte*)error + 12));
-		return result;
+		return GetNativeStringChars((std.NativeString*)((byte*)error + 12));
 	}
 
 	internal unsafe static sbyte* GetRuntimeErrorMessage(std.runtime_error* error)
@@ -824,7 +823,7 @@ internal partial class Module1
 		{
 			result = 1;
 		}
-		return (byte)result != 0;
+		return result != 0;
 	}
 
 	[DebuggerStepThrough]
@@ -915,10 +914,9 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
 		// Returns 0 and leaves the list unset when the shared lock object could not be created.
-		if (InitializeAndCheckStoredObject() == flag)
+		if (InitializeAndCheckStoredObject())
 		{
 			// 128 bytes hold 32 four-byte function pointers, which matches exitListSize. The start
 			// pointer is stored encoded, and begin equal to end marks an empty list.
@@ -934,9 +932,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
 		// Unlike _initatexit_m, this returns 1 even when the lock object could not be created.
-		if (InitializeAndCheckStoredObject() == flag)
+		if (InitializeAndCheckStoredObject())
 		{
 			IntPtr intPtr = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(intPtr.ToPointer());
@@ -986,7 +983,7 @@ internal partial class Module1
 			// The char count is doubled for 2-byte chars. A count above int.MaxValue requests
 			// uint.MaxValue instead, so the size cannot wrap round to a small value. Example:
 			// "abc" gives 3 + 1 = 4 chars, so 8 bytes.
-			uint size = ((count <= 2147483647u) ? (count * 2u) : uint.MaxValue);
+			uint size = ((count <= int.MaxValue) ? (count * 2u) : uint.MaxValue);
 			*(char**)text = (char*)@new(size);
 			char* dest = *(char**)text;
 			while (*ansi != 0)
@@ -1024,7 +1021,7 @@ internal partial class Module1
 			return text;
 		}
 		int count = GetWideLength(source) + 1;
-		int size = (((uint)count <= 2147483647u) ? (count * 2) : (-1));
+		int size = (((uint)count <= int.MaxValue) ? (count * 2) : (-1));
 		*(char**)text = (char*)@new((uint)size);
 		CopyWideString(*(char**)source, *(char**)text);
 		return text;
@@ -1041,7 +1038,7 @@ internal partial class Module1
 		{
 			uint length = strlen(ansi);
 			uint count = length + 1u;
-			uint size = ((count <= 2147483647u) ? (count * 2u) : uint.MaxValue);
+			uint size = ((count <= int.MaxValue) ? (count * 2u) : uint.MaxValue);
 			*(char**)text = (char*)@new(size);
 			char* dest = *(char**)text;
 			while (*ansi != 0)
@@ -1066,7 +1063,7 @@ internal partial class Module1
 		{
 			uint length = wcslen(wide);
 			uint count = length + 1u;
-			uint size = ((count <= 2147483647u) ? (count * 2u) : uint.MaxValue);
+			uint size = ((count <= int.MaxValue) ? (count * 2u) : uint.MaxValue);
 			*(char**)text = (char*)@new(size);
 			CopyWideString(wide, *(char**)text);
 		}
@@ -1092,7 +1089,7 @@ internal partial class Module1
 			return text;
 		}
 		uint count = (uint)(GetWideLength(source) + 1);
-		uint size = ((count <= 2147483647u) ? (count * 2u) : uint.MaxValue);
+		uint size = ((count <= int.MaxValue) ? (count * 2u) : uint.MaxValue);
 		*(char**)text = (char*)@new(size);
 		CopyWideString(*(char**)source, *(char**)text);
 		return text;
@@ -1111,7 +1108,7 @@ internal partial class Module1
 		FreeStringBuffers(text);
 		uint length = wcslen(wide);
 		uint count = length + 1u;
-		uint size = ((count <= 2147483647u) ? (count * 2u) : uint.MaxValue);
+		uint size = ((count <= int.MaxValue) ? (count * 2u) : uint.MaxValue);
 		*(char**)text = (char*)@new(size);
 		// The terminator is copied too, as (length + 1) * 2 bytes. wide must not be null, because
 		// wcslen is called on it.
@@ -1230,8 +1227,7 @@ internal partial class Module1
 
 	internal unsafe static byte* GetBitVectorData(ObnozoBitVector* vector)
 	{
-		byte* result = *(byte**)vector;
-		return result;
+		return *(byte**)vector;
 	}
 
 	/// <summary>
@@ -1338,8 +1334,7 @@ internal partial class Module1
 	/// </summary>
 	internal static int MakeArgb(int red, int green, int blue, int alpha)
 	{
-		int result = red | (green << 8) | (blue << 16) | (alpha << 24);
-		return result;
+		return red | (green << 8) | (blue << 16) | (alpha << 24);
 	}
 
 	internal unsafe static ObnozoImgDither* InitDither(ObnozoImgDither* dither)
@@ -1373,14 +1368,14 @@ internal partial class Module1
 		uint destG = (*dest & 65280u) >> 8;
 		uint destB = (*dest & 16711680u) >> 16;
 		uint destA = *dest >> 24;
-		float srcBlue = (float)((double)srcB / 255d);
-		float srcGreen = (float)((double)srcG / 255d);
-		float srcRed = (float)((double)srcR / 255d);
-		float srcAlpha = (float)((double)srcA / 255d);
-		float destBlue = (float)((double)destB / 255d);
-		float destGreen = (float)((double)destG / 255d);
-		float destRed = (float)((double)destR / 255d);
-		float destAlpha = (float)((double)destA / 255d);
+		float srcBlue = (float)(srcB / 255d);
+		float srcGreen = (float)(srcG / 255d);
+		float srcRed = (float)(srcR / 255d);
+		float srcAlpha = (float)(srcA / 255d);
+		float destBlue = (float)(destB / 255d);
+		float destGreen = (float)(destG / 255d);
+		float destRed = (float)(destR / 255d);
+		float destAlpha = (float)(destA / 255d);
 		// Alpha is computed before the colours because each colour divides by it.
 		destA = (uint)((srcAlpha + destAlpha * (1d - srcAlpha)) * 255d);
 		float outAlpha = (float)(srcAlpha + destAlpha * (1d - srcAlpha));
@@ -1653,15 +1648,13 @@ internal partial class Module1
 		{
 			padding = 1;
 		}
-		int result = padding * height;
-		return result;
+		return padding * height;
 	}
 
 	internal unsafe static int ComputeImageSize(ObnozoImgFunc* imgFunc, int width, int height, int bpp)
 	{
 		// Example: 10 x 5 at 24 bpp gives 150 + 10 = 160 bytes.
-		int result = width * height * bpp / 8 + ComputePaddingBytes(imgFunc, width, height, bpp);
-		return result;
+		return width * height * bpp / 8 + ComputePaddingBytes(imgFunc, width, height, bpp);
 	}
 
 	internal unsafe static int ClampInt(ObnozoImgFunc* imgFunc, int value, int min, int max)
@@ -2436,8 +2429,7 @@ internal partial class Module1
 
 	internal static int MakeArgbBytes(byte red, byte green, byte blue, byte alpha)
 	{
-		int result = red | (green << 8) | (blue << 16) | (alpha << 24);
-		return result;
+		return red | (green << 8) | (blue << 16) | (alpha << 24);
 	}
 
 	internal unsafe static void RgbToHsl(ObnozoImgFunc* imgFunc, int red, int green, int blue, double* outH, double* outS, double* outL)
@@ -2618,8 +2610,7 @@ internal partial class Module1
 
 	internal unsafe static int GetOctreeLeafCount(ObnozoOctreeQuantize* quantizer)
 	{
-		int result = *(int*)((byte*)quantizer + 4);
-		return result;
+		return *(int*)((byte*)quantizer + 4);
 	}
 
 	internal unsafe static void BuildOctreePalette(ObnozoOctreeQuantize* quantizer, ObnozoOctreeQuantize.Node* tree, int* palette, int* index)
@@ -2673,8 +2664,7 @@ internal partial class Module1
 	internal unsafe static int PackArgb(ObnozoOctreeQuantize* quantizer, uint red, uint green, uint blue)
 	{
 		// Red goes in the low byte and blue in bits 16 to 23, with alpha 255.
-		int result = ((int)blue << 16) | -16777216 | ((int)green << 8) | (int)red;
-		return result;
+		return ((int)blue << 16) | -16777216 | ((int)green << 8) | (int)red;
 	}
 
 	internal unsafe static std._Aux_cont* InitAuxCont(std._Aux_cont* auxCont, std._Container_base_aux* container)
@@ -2685,8 +2675,7 @@ internal partial class Module1
 
 	internal unsafe static std._Container_base_aux* GetAuxContainer(std._Aux_cont* auxCont)
 	{
-		std._Container_base_aux* result = *(std._Container_base_aux**)auxCont;
-		return result;
+		return *(std._Container_base_aux**)auxCont;
 	}
 
 	internal unsafe static std._Container_base_aux* InitContainerBase(std._Container_base_aux* container)
@@ -2761,20 +2750,17 @@ internal partial class Module1
 	[STAThread]
 	internal static int Main(string[] args)
 	{
-		int result = 0;
 		// Both calls must come before the first window is created, since
 		// SetCompatibleTextRenderingDefault throws after that.
 		System.Windows.Forms.Application.EnableVisualStyles();
 		System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 		System.Windows.Forms.Application.Run(new MovieToAGIF.Form1());
-		result = 0;
-		return result;
+		return 0;
 	}
 
 	internal unsafe static uint GetListSize(std.PointerList* list)
 	{
-		uint result = *(uint*)((byte*)list + 24);
-		return result;
+		return *(uint*)((byte*)list + 24);
 	}
 
 	internal unsafe static void ClearList(std.PointerList* list)
@@ -2812,14 +2798,12 @@ internal partial class Module1
 
 	internal unsafe static std.ListValue._Node** NextNode(std.ListValue._Node* node)
 	{
-		std.ListValue._Node** result = (std.ListValue._Node**)node;
-		return result;
+		return (std.ListValue._Node**)node;
 	}
 
 	internal unsafe static std.ListValue._Node** PrevNode(std.ListValue._Node* node)
 	{
-		std.ListValue._Node** result = (std.ListValue._Node**)((byte*)node + 4);
-		return result;
+		return (std.ListValue._Node**)((byte*)node + 4);
 	}
 
 	internal unsafe static std.PointerList.Iterator* ListBegin(std.PointerList* list, std.PointerList.Iterator* iterator)
@@ -2868,8 +2852,7 @@ internal partial class Module1
 
 	internal unsafe static byte** DereferenceIterator(std.PointerList.Iterator* iterator)
 	{
-		byte** result = DereferenceConstIterator((std.PointerList.ConstIterator*)iterator);
-		return result;
+		return DereferenceConstIterator((std.PointerList.ConstIterator*)iterator);
 	}
 
 	internal unsafe static void DeallocateAuxCont(std.AuxContAllocator* allocator, std._Aux_cont* auxCont, uint count)
@@ -2879,8 +2862,7 @@ internal partial class Module1
 
 	internal unsafe static std.ListValue._Node* AllocateNode(std.NodeAllocator* allocator, uint count)
 	{
-		std.ListValue._Node* result = AllocateNodes(count, (std.ListValue._Node*)null);
-		return result;
+		return AllocateNodes(count, (std.ListValue._Node*)null);
 	}
 
 	internal unsafe static void ConstructNodePointer(std.NodePointerAllocator* allocator, std.ListValue._Node** target, std.ListValue._Node** value)
@@ -2911,27 +2893,23 @@ internal partial class Module1
 		{
 			_invalid_parameter_noinfo();
 		}
-		byte** result = NodeValue(*(std.ListValue._Node**)((byte*)iterator + 4));
-		return result;
+		return NodeValue(*(std.ListValue._Node**)((byte*)iterator + 4));
 	}
 
 	internal unsafe static std.ListValue._Node* GetIteratorNode(std.PointerList.ConstIterator* iterator)
 	{
-		std.ListValue._Node* result = *(std.ListValue._Node**)((byte*)iterator + 4);
-		return result;
+		return *(std.ListValue._Node**)((byte*)iterator + 4);
 	}
 
 	internal unsafe static byte** NodeValue(std.ListValue._Node* node)
 	{
 		// The value follows the next and prev pointers, at offset 8.
-		byte** result = (byte**)((byte*)node + 8);
-		return result;
+		return (byte**)((byte*)node + 8);
 	}
 
 	internal unsafe static uint GetListMaxSize(std.PointerList* list)
 	{
-		uint result = GetMaxSize((std.NativeRange*)((byte*)list + 16));
-		return result;
+		return GetMaxSize((std.NativeRange*)((byte*)list + 16));
 	}
 
 	internal unsafe static void ConstructBytePointer(std.NativeRange* allocator, byte** target, byte** value)
@@ -2962,8 +2940,7 @@ internal partial class Module1
 			_invalid_parameter_noinfo();
 		}
 		*(std.ListValue._Node**)((byte*)iterator + 4) = *NextNode(*(std.ListValue._Node**)((byte*)iterator + 4));
-		std.PointerList.ConstIterator* result = iterator;
-		return result;
+		return iterator;
 	}
 
 	internal unsafe static std.ListIteratorBase* InitListIteratorBase(std.ListIteratorBase* iterator)
@@ -2983,14 +2960,12 @@ internal partial class Module1
 		// 1073741823 is the largest count of 4-byte elements whose byte size fits in 32 bits: 4 *
 		// 1073741823 = 4294967292.
 		uint maxCount = 1073741823u;
-		uint result = ((0u < maxCount) ? maxCount : 1u);
-		return result;
+		return ((0u < maxCount) ? maxCount : 1u);
 	}
 
 	internal unsafe static std._Aux_cont* AllocateAuxCont(std.AuxContAllocator* allocator, uint count)
 	{
-		std._Aux_cont* result = AllocateAuxConts(count, (std._Aux_cont*)null);
-		return result;
+		return AllocateAuxConts(count, (std._Aux_cont*)null);
 	}
 
 	internal unsafe static void DestroyNodeValue(std.ListValue._Node* node)
@@ -3080,8 +3055,7 @@ internal partial class Module1
 
 	internal unsafe static int AreGuidsEqual(_GUID* first, _GUID* second)
 	{
-		int result = IsEqualGUID(first, second);
-		return result;
+		return IsEqualGUID(first, second);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
