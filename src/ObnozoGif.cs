@@ -429,7 +429,6 @@ using System.Runtime.InteropServices;
         byte * interlaced = (byte*)malloc((uint)(w * h));
         if (interlaced == null) return;
         memset(interlaced, 0, ((uint)w * (uint)h));
-        int idxin = 0;
         int idxout = 0;
 
         // Every 8th row starting from 0

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using MovieToAGIF;
 
 namespace MovieToAGIF
 {
