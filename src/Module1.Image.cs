@@ -99,7 +99,7 @@ internal partial class Module1
 		{
 			return;
 		}
-		byte* pixel = imgbits + ((height - 1 - y) * width + x) * bytesPerPixel;
+		byte* pixel = (byte*)GetPixelPointer(null, imgbits, width, height, format, x, y);
 		byte red = (byte)color;
 		byte green = (byte)(color >> 8);
 		byte blue = (byte)(color >> 16);
